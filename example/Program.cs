@@ -19,6 +19,12 @@ namespace PeldeBex.Althing.Example
         private static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
         private static Vector2 _mouse;
         private static bool _probe;
+        /// <summary>The text a click aims at, found in the frame's Layout pass, and which of several.</summary>
+        private static string _clickText;
+        private static int _clickNth;
+        private static bool _show;
+        /// <summary>What the last Repaint pass drew, for texts that only Repaint draws.</summary>
+        private static List<KeyValuePair<string, Rect>> _painted = new List<KeyValuePair<string, Rect>>();
 
         private static int Main(string[] args)
         {
@@ -65,7 +71,10 @@ namespace PeldeBex.Althing.Example
             }
         }
 
-        /// <summary>One frame: Update, then OnGUI for Layout, each input event and Repaint.</summary>
+        /// <summary>
+        /// One frame: Update, then OnGUI for Layout, each input event and Repaint. A click is aimed
+        /// at where its text is in this frame's Layout pass.
+        /// </summary>
         private static void Frame(List<Event> events)
         {
             Time.frameCount++;
@@ -73,9 +82,46 @@ namespace PeldeBex.Althing.Example
             SendAll("Update");
             if (_probe) Probe();
             Pass(new Event { type = EventType.Layout });
+            if (_clickText != null) Aim(events);
             foreach (Event ev in events) Pass(ev);
             Pass(new Event { type = EventType.Repaint });
+            _painted = GUI.Shown.ToList();
             ZInput.EndFrame();
+            if (_show) Show();
+        }
+
+        /// <summary>An exact match first, else the first text that holds it; this frame's layout first.</summary>
+        private static void Aim(List<Event> events)
+        {
+            string text = _clickText;
+            _clickText = null;
+            var found = new[] { GUI.Shown, _painted }
+                .Select(drawn => drawn.Where(t => t.Key == text).Concat(drawn.Where(t => t.Key != text && t.Key.Contains(text))).Skip(_clickNth - 1))
+                .SelectMany(matches => matches).ToList();
+            if (found.Count == 0)
+            {
+                Out("Nothing drawn shows \"" + text + "\".");
+                return;
+            }
+            _mouse = found[0].Value.center;
+            events.Add(new Event { type = EventType.MouseDown });
+            events.Add(new Event { type = EventType.MouseUp });
+        }
+
+        /// <summary>What the window drew in this frame, one text a line.</summary>
+        private static void Show()
+        {
+            _show = false;
+            if (!AlthingControl.IsOpen)
+            {
+                Out("The window is closed.");
+                return;
+            }
+            float scale = GUI.LastMatrix.m00;
+            Rect w = GUI.LastWindow;
+            Out(string.Format(CultureInfo.InvariantCulture, "Window at {0:F0},{1:F0}, {2:F0} x {3:F0} on a {4} x {5} screen",
+                w.x * scale, w.y * scale, w.width * scale, w.height * scale, Screen.width, Screen.height));
+            foreach (var text in GUI.Shown.Where(t => t.Key.Length > 0)) Out("  " + text.Key);
         }
 
         private static void Pass(Event ev)
@@ -133,14 +179,9 @@ namespace PeldeBex.Althing.Example
                     events.Add(new Event { type = EventType.KeyDown, keyCode = key });
                     break;
                 case "click":
-                    int nth = 1;
-                    if (words.Length > 1 && int.TryParse(words[0], out nth)) rest = rest.Substring(words[0].Length).Trim();
-                    else nth = 1;
-                    var found = GUI.Shown.Where(t => t.Key == rest).Concat(GUI.Shown.Where(t => t.Key != rest && t.Key.Contains(rest))).Skip(nth - 1).ToList();
-                    if (found.Count == 0) { Out("Nothing drawn shows \"" + rest + "\"."); break; }
-                    _mouse = found[0].Value.center;
-                    events.Add(new Event { type = EventType.MouseDown });
-                    events.Add(new Event { type = EventType.MouseUp });
+                    bool numbered = words.Length > 1 && int.TryParse(words[0], out _clickNth);
+                    if (!numbered) _clickNth = 1;
+                    _clickText = numbered ? rest.Substring(words[0].Length).Trim() : rest;
                     break;
                 case "type":
                     GUI.Typed = rest;
@@ -158,12 +199,7 @@ namespace PeldeBex.Althing.Example
                     Screen.height = int.Parse(words[1]);
                     break;
                 case "show":
-                    if (!AlthingControl.IsOpen) { Out("The window is closed."); break; }
-                    float scale = GUI.LastMatrix.m00;
-                    Rect w = GUI.LastWindow;
-                    Out(string.Format(CultureInfo.InvariantCulture, "Window at {0:F0},{1:F0}, {2:F0} x {3:F0} on a {4} x {5} screen",
-                        w.x * scale, w.y * scale, w.width * scale, w.height * scale, Screen.width, Screen.height));
-                    foreach (var text in GUI.Shown.Where(t => t.Key.Length > 0)) Out("  " + text.Key);
+                    _show = true;
                     break;
                 case "input":
                     ZInput.Down.Add(KeyCode.W);
