@@ -131,15 +131,11 @@ public class Terminal
 
     public class ConsoleCommand
     {
-        public readonly string Command;
-        public readonly string Description;
         public readonly ConsoleEventFailable Action;
 
         /// <summary>Constructing a command registers it by name.</summary>
         public ConsoleCommand(string command, string description, ConsoleEventFailable action)
         {
-            Command = command;
-            Description = description;
             Action = action;
             Commands[command] = this;
         }

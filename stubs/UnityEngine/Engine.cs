@@ -50,19 +50,15 @@ namespace UnityEngine
         /// <summary>Textures made and not destroyed yet, so the host can tell that they were freed.</summary>
         public static int Alive;
         internal bool destroyed;
-        private readonly Color[] _pixels;
-        private readonly int _width;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            _width = width;
-            _pixels = new Color[width * height];
             Alive++;
         }
 
+        /// <summary>Nothing is drawn here, so the pixels are not kept.</summary>
         public void SetPixel(int x, int y, Color color)
         {
-            _pixels[y * _width + x] = color;
         }
 
         public void Apply()
