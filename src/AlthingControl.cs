@@ -220,8 +220,9 @@ namespace PeldeBex.Althing
         {
             List<ModDescription> mods = ModCatalog.Build();
             SessionDescription session = ModCatalog.Session();
-            // ShowOtherMods is set so the list is built with that view option on.
-            List<ModRow> rows = ViewModel.BuildModRows(mods, session, new ViewOptions { ShowOtherMods = true });
+            // ShowOtherMods follows Window.ShowOtherMods, as in the window's own options.
+            bool showOtherMods = Plugin.Cfg == null || Plugin.Cfg.ShowOtherMods.Value;
+            List<ModRow> rows = ViewModel.BuildModRows(mods, session, new ViewOptions { ShowOtherMods = showOtherMods });
             return rows.Select(r => r.Mod.Guid).ToArray();
         }
 
@@ -288,15 +289,15 @@ namespace PeldeBex.Althing
             get { return AlthingWindow.LastResultText; }
         }
 
-        // The first three entries are the width, the height and the UI scale;
-        // the problems found with the window's layout follow.
+        // The first three entries are the rows checked, the key names cut and
+        // the pane width; the problems found with the window's layout follow.
         internal static string[] LayoutReport()
         {
-            int width, height;
-            float uiScale;
-            List<string> problems = AlthingWindow.LayoutProblems(out width, out height, out uiScale);
-            // "F0" rounds the scale to a whole number, so 1.25 shows as "1".
-            List<string> messages = new List<string> { width.ToString(), height.ToString(), uiScale.ToString("F0") };
+            int rowsChecked, namesCut;
+            float paneWidth;
+            List<string> problems = AlthingWindow.LayoutProblems(out rowsChecked, out namesCut, out paneWidth);
+            // "F0" gives the pane width in whole units, so 710.4 shows as "710".
+            List<string> messages = new List<string> { rowsChecked.ToString(), namesCut.ToString(), paneWidth.ToString("F0") };
             messages.AddRange(problems);
             return messages.ToArray();
         }

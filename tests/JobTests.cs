@@ -214,13 +214,15 @@ namespace PeldeBex.Althing.Tests
             List<string> output = new HostRun().Run(
                 "canserver", "open", "start Midgard", "canserver", "open", "close", "mods",
                 "keys " + HostRun.Lanterns, "get " + HostRun.Lanterns + " Lights.Count", "source " + HostRun.Example + " Rules.DayLength",
-                "set " + HostRun.Lanterns + " Lights.Count 7 world", "get " + HostRun.Lanterns + " Lights.Count", "layout");
+                "set " + HostRun.Lanterns + " Lights.Count 7 world", "get " + HostRun.Lanterns + " Lights.Count", "layout",
+                "set " + HostRun.Althing + " Window.ShowOtherMods false local", "mods");
 
             Assert.Equal(new[] { "False", "closed", "In world Midgard (solo).", "True", "open", "closed",
                 HostRun.Althing, HostRun.Example, HostRun.Lanterns,
                 "Lights.Enabled", "Lights.Count", "Lights.Brightness", "Lights.Mode", "Lights.Colour", "Lights.Greeting", "Keys.ToggleKey",
                 "4", "server", "accepted: Saved to com.example.lanterns.cfg", "7" }, output.Skip(1).Take(20));
             Assert.All(output.Skip(21).Take(3), l => Assert.True(int.TryParse(l, out _)));
+            Assert.Equal(new[] { HostRun.Althing, HostRun.Example, "Quit. Textures left: 0" }, output.Where(l => l.Length > 0).TakeLast(3));
         }
 
         [Fact]
