@@ -133,7 +133,6 @@ namespace PeldeBex.Althing
             {
                 _mods = ModCatalog.Build();
                 _session = ModCatalog.Session();
-                _counter = ModCatalog.ChangeCounterSum();
                 Rebuild();
             }
             catch (Exception ex)
@@ -143,6 +142,7 @@ namespace PeldeBex.Althing
 
             // Set even after a failed refresh, so a throwing catalog is retried at most every half
             // second and not every frame.
+            _counter = ModCatalog.ChangeCounterSum();
             _nextRefresh = now + RefreshEvery;
             _dirty = false;
         }
