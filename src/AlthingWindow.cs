@@ -369,7 +369,7 @@ namespace PeldeBex.Althing
             if (_search.Length == 0 && !searchFocused && e.type == EventType.Repaint)
             {
                 Rect box = GUILayoutUtility.GetLastRect();
-                GUI.Label(new Rect(box.x + 10f, box.y, box.width - 20f, box.height), "Search mods and settings", Theme.Muted_);
+                GUI.Label(new Rect(box.x + 10f, box.y, box.width - 20f, box.height), "Search mods and settings", Theme.MutedText);
             }
             // The rows are rebuilt by the next Tick, not during this pass.
             if (_search != beforeSearch)
@@ -573,7 +573,7 @@ namespace PeldeBex.Althing
             {
                 GUILayout.Space(4f);
                 GUILayout.BeginHorizontal();
-                GUILayout.Label("Changes go to", Theme.Muted_, GUILayout.Width(100f), GUILayout.Height(26f));
+                GUILayout.Label("Changes go to", Theme.MutedText, GUILayout.Width(100f), GUILayout.Height(26f));
                 // Clicking the scope that is already active does nothing.
                 if (GUILayout.Button("This world", _scope == Scope.World ? Theme.ButtonAccent : Theme.Button,
                         GUILayout.Width(120f), GUILayout.Height(26f)) && _scope != Scope.World)
@@ -589,7 +589,7 @@ namespace PeldeBex.Althing
                 GUILayout.EndHorizontal();
                 GUILayout.Label(_scope == Scope.World
                     ? "This world only. The server default applies to every world without its own value."
-                    : "The server's own default, for every world that has no value of its own.", Theme.Muted_);
+                    : "The server's own default, for every world that has no value of its own.", Theme.MutedText);
             }
             GUILayout.Space(6f);
 
@@ -770,13 +770,13 @@ namespace PeldeBex.Althing
 
             if (!string.IsNullOrEmpty(s.Description))
             {
-                GUILayout.Label(s.Description, Theme.Muted_);
+                GUILayout.Label(s.Description, Theme.MutedText);
             }
             GUILayout.Label(row.SourceText + (string.IsNullOrEmpty(s.DefaultText) ? "" : "      default: " + s.DefaultText), Theme.Source);
 
             if (!row.Editable && row.LockedReason.Length > 0)
             {
-                GUILayout.Label(row.LockedReason, Theme.Muted_);
+                GUILayout.Label(row.LockedReason, Theme.MutedText);
             }
 
             // Shown by the snapshot, but the message is read live. It may already have been

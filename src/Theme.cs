@@ -26,7 +26,7 @@ namespace PeldeBex.Althing
         public static GUIStyle Tagline;
         public static GUIStyle Section;
         public static GUIStyle Key;
-        public static GUIStyle Muted_;
+        public static GUIStyle MutedText;
         public static GUIStyle Source;
         public static GUIStyle ErrorText;
         public static GUIStyle Pending;
@@ -78,8 +78,8 @@ namespace PeldeBex.Althing
             Tagline = Label(skin, 13, FontStyle.Italic, Muted);
             Section = Label(skin, 15, FontStyle.Bold, Accent);
             Key = Label(skin, 14, FontStyle.Bold, Text);
-            Muted_ = Label(skin, 12, FontStyle.Normal, Muted);
-            Muted_.wordWrap = true;
+            MutedText = Label(skin, 12, FontStyle.Normal, Muted);
+            MutedText.wordWrap = true;
             Note = Label(skin, 13, FontStyle.Normal, Muted);
             Note.wordWrap = true;
             Source = Label(skin, 11, FontStyle.Normal, Accent);
