@@ -62,7 +62,7 @@ namespace PeldeBex.Althing
 
         // Widths, derived from the scaled size.
         private static float _paneWidth = 600f;
-        private static float _keyColumn = 160f;
+        private static float _keyColumn = ViewModel.KeyColumnMin;
 
         // IMGUI state that belongs to one control having the keyboard.
         private static string _capturing; // id of a key-capture box, if any
@@ -232,7 +232,7 @@ namespace PeldeBex.Althing
         {
             // A 1080-line screen is scale 1; the user's own scale multiplies it.
             float autoScale = Mathf.Clamp(Screen.height / 1080f, 0.5f, 4f);
-            float user = Plugin.Cfg != null ? Mathf.Clamp(Plugin.Cfg.Scale.Value, 0.6f, 2f) : 1f;
+            float user = Plugin.Cfg != null ? Mathf.Clamp(Plugin.Cfg.Scale.Value, ModConfig.MinScale, ModConfig.MaxScale) : 1f;
             return autoScale * user;
         }
 

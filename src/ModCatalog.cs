@@ -204,14 +204,13 @@ namespace PeldeBex.Althing
             if (!Described.TryGetValue(cacheKey, out var described))
             {
                 described = api.Describe(full);
-                // Layout used below: [0] type name, [1] default, [2] description, [4] minimum, [5]
-                // maximum. Shorter answers drop the setting.
-                if (described == null || described.Length < 6) return null;
+                // Laid out as DescribeIndex gives it. Shorter answers drop the setting.
+                if (described == null || described.Length < Core.DescribeIndex.Length) return null;
                 Described[cacheKey] = described;
 
                 // KeyCode settings get the single marker "KeyCode" instead of a list of every key
                 // name.
-                string[] options = described[0] == "KeyCode"
+                string[] options = described[Core.DescribeIndex.TypeName] == "KeyCode"
                     ? new[] { "KeyCode" }
                     : api.Options(full);
                 OptionLists[cacheKey] = options;
@@ -228,9 +227,9 @@ namespace PeldeBex.Althing
                 Section = section,
                 Key = key,
                 IsSynced = true,
-                Description = described[2],
-                TypeName = described[0],
-                DefaultText = described[1],
+                Description = described[Core.DescribeIndex.Description],
+                TypeName = described[Core.DescribeIndex.TypeName],
+                DefaultText = described[Core.DescribeIndex.Default],
                 Options = optionsNow,
                 LocalText = values[0],
                 ServerDefaultText = values[1],
@@ -243,8 +242,8 @@ namespace PeldeBex.Althing
             setting.Kind = ValueRules.Classify(setting.TypeName, optionsNow.Length > 0, true);
             // The bounds stay null when the text does not parse, and the setting then has no
             // range.
-            if (ValueRules.TryParseDouble(described[4], out double lowLimit)) setting.Min = lowLimit;
-            if (ValueRules.TryParseDouble(described[5], out double highLimit)) setting.Max = highLimit;
+            if (ValueRules.TryParseDouble(described[Core.DescribeIndex.Min], out double lowLimit)) setting.Min = lowLimit;
+            if (ValueRules.TryParseDouble(described[Core.DescribeIndex.Max], out double highLimit)) setting.Max = highLimit;
             return setting;
         }
 
