@@ -1033,10 +1033,10 @@ namespace PeldeBex.Althing
             if (s.Kind == ValueKind.Int)
             {
                 long number;
-                string value;
-                if (!ValueRules.TryParseInt(text, s.Min, s.Max, out number, out value))
+                string error;
+                if (!ValueRules.TryParseInt(text, s.Min, s.Max, out number, out error))
                 {
-                    Errors[id] = value;
+                    Errors[id] = error;
                     return;
                 }
                 text = number.ToString(CultureInfo.InvariantCulture);
@@ -1044,10 +1044,10 @@ namespace PeldeBex.Althing
             else if (s.Kind == ValueKind.Float)
             {
                 double number;
-                string value;
-                if (!ValueRules.TryParseFloat(text, s.Min, s.Max, out number, out value))
+                string error;
+                if (!ValueRules.TryParseFloat(text, s.Min, s.Max, out number, out error))
                 {
-                    Errors[id] = value;
+                    Errors[id] = error;
                     return;
                 }
                 text = ValueRules.Format(number);

@@ -279,16 +279,16 @@ namespace PeldeBex.Althing
             setting.EffectiveText = setting.LocalText;
             setting.DefaultText = SafeText(() => TomlTypeConverter.ConvertToString(entry.DefaultValue, type));
 
-            var serial = entry.Description?.AcceptableValues;
-            if (serial != null)
+            var acceptable = entry.Description?.AcceptableValues;
+            if (acceptable != null)
             {
-                Type t = serial.GetType();
+                Type t = acceptable.GetType();
                 // Matched by the open generic's name, e.g. "AcceptableValueRange`1", since the
                 // type argument varies with the setting.
                 if (t.IsGenericType && t.GetGenericTypeDefinition().Name.StartsWith("AcceptableValueRange", StringComparison.Ordinal))
                 {
-                    if (ValueRules.TryParseDouble(PropertyText(serial, "MinValue", type), out double lowLimit)) setting.Min = lowLimit;
-                    if (ValueRules.TryParseDouble(PropertyText(serial, "MaxValue", type), out double highLimit)) setting.Max = highLimit;
+                    if (ValueRules.TryParseDouble(PropertyText(acceptable, "MinValue", type), out double lowLimit)) setting.Min = lowLimit;
+                    if (ValueRules.TryParseDouble(PropertyText(acceptable, "MaxValue", type), out double highLimit)) setting.Max = highLimit;
                 }
             }
             return setting;
@@ -305,14 +305,14 @@ namespace PeldeBex.Althing
         {
             try
             {
-                var serial = entry.Description?.AcceptableValues;
-                if (serial == null) return null;
+                var acceptable = entry.Description?.AcceptableValues;
+                if (acceptable == null) return null;
 
-                Type type = serial.GetType();
+                Type type = acceptable.GetType();
                 if (!type.IsGenericType || !type.GetGenericTypeDefinition().Name.StartsWith("AcceptableValueList", StringComparison.Ordinal)) return null;
 
                 var values = type.GetProperty("AcceptableValues", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)
-                    ?.GetValue(serial, null) as Array;
+                    ?.GetValue(acceptable, null) as Array;
                 if (values == null) return null;
 
                 var names = new List<string>();
@@ -372,17 +372,17 @@ namespace PeldeBex.Althing
 
             // Values outside the acceptable ones are refused with the setting's own description of
             // what it allows.
-            var serial = entry.Description?.AcceptableValues;
-            if (serial != null)
+            var acceptable = entry.Description?.AcceptableValues;
+            if (acceptable != null)
             {
                 bool legal;
                 // A validator that throws counts as refusing the value.
-                try { legal = serial.IsValid(value); } catch (Exception) { legal = false; }
+                try { legal = acceptable.IsValid(value); } catch (Exception) { legal = false; }
                 if (!legal)
                 {
                     // The description text is written as a TOML comment. Leading '#' marks and
                     // line breaks are stripped so it fits a one-line message.
-                    string why = (serial.ToDescriptionString() ?? "").Trim();
+                    string why = (acceptable.ToDescriptionString() ?? "").Trim();
                     while (why.StartsWith("#")) why = why.Substring(1).TrimStart();
                     message = "'" + text + "' is outside what this setting allows ("
                             + why.Replace('\n', ' ').Replace('\r', ' ') + ").";
