@@ -366,7 +366,7 @@ namespace PeldeBex.Althing
                 AlthingWindow.LastResultText = ViewModel.ResultText(false,
                     last != null && last.Length > 4 ? last[4] : "the request could not be sent.");
             }
-            else if (PeldeBex.Core.ConfigApiHost.Role() == "client")
+            else if (ConfigApiHost.Role() == "client")
             {
                 AlthingWindow.LastResultText = "Sending to the server...";
             }

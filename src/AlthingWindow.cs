@@ -666,8 +666,7 @@ namespace PeldeBex.Althing
                 // the current search matches.
                 PaneModel pane = ViewModel.BuildPane(mod, _session,
                     new ViewOptions { Scope = options.Scope, ShowOtherMods = options.ShowOtherMods });
-                List<SectionRows> sections = pane.Sections;
-                List<SettingRow> rows = sections.SelectMany(s => s.Rows).ToList();
+                List<SettingRow> rows = pane.Sections.SelectMany(s => s.Rows).ToList();
                 float keyColumn = ViewModel.KeyColumnWidth(rows.Select(r => r.Setting.Key), MeasureKey);
 
                 foreach (SettingRow row in rows)

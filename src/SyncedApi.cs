@@ -31,7 +31,7 @@ namespace PeldeBex.Althing
             try
             {
                 var found =
-                    System.AppDomain.CurrentDomain.GetData(Core.ConfigApiContract.DataKey(guid))
+                    AppDomain.CurrentDomain.GetData(Core.ConfigApiContract.DataKey(guid))
                     as Dictionary<string, Delegate>;
                 // Nothing under the key, or something that is not a name-to-delegate map, means
                 // the mod offers no API.
